@@ -17,26 +17,26 @@ namespace OBLATIX
 
     public interface ISmartCardAPDU
     {
-        BravaRa.SCardFunctionReturnCodes VerifyPin(string readerName, APDUPIN options, string pinNumber, ref int retries);
-        BravaRa.SCardFunctionReturnCodes VerifyUserPin(string readerName, string pinNumber, ref int retries);
-        BravaRa.SCardFunctionReturnCodes VerifyAdminPin(string readerName, string adminPin, ref int retries);
+        HSWinSCard.SCardFunctionReturnCodes VerifyPin(string readerName, APDUPIN options, string pinNumber, ref int retries);
+        HSWinSCard.SCardFunctionReturnCodes VerifyUserPin(string readerName, string pinNumber, ref int retries);
+        HSWinSCard.SCardFunctionReturnCodes VerifyAdminPin(string readerName, string adminPin, ref int retries);
 
-        BravaRa.SCardFunctionReturnCodes ChangePin(string readerName, APDUPIN options, string currentPin, string newPin);
-        BravaRa.SCardFunctionReturnCodes ChangeUserPin(string readerName, string currentPin, string newPin);
-        BravaRa.SCardFunctionReturnCodes ChangeAdminPin(string readerName, string adminPin, string newAdminPin);
+        HSWinSCard.SCardFunctionReturnCodes ChangePin(string readerName, APDUPIN options, string currentPin, string newPin);
+        HSWinSCard.SCardFunctionReturnCodes ChangeUserPin(string readerName, string currentPin, string newPin);
+        HSWinSCard.SCardFunctionReturnCodes ChangeAdminPin(string readerName, string adminPin, string newAdminPin);
 
-        BravaRa.SCardFunctionReturnCodes UnblockUserPin(string readerName, string adminPin, string newUserPin);
+        HSWinSCard.SCardFunctionReturnCodes UnblockUserPin(string readerName, string adminPin, string newUserPin);
 
-        BravaRa.SCardFunctionReturnCodes VerifyPin(IntPtr hndl, BravaRa.SCARD_IO_REQUEST pioSendPci, APDUPIN options, string pinNumber, ref int retries);
-        BravaRa.SCardFunctionReturnCodes VerifyUserPin(IntPtr hndl, BravaRa.SCARD_IO_REQUEST pioSendPci, string pinNumber, ref int retries);
-        BravaRa.SCardFunctionReturnCodes VerifyAdminPin(IntPtr hndl, BravaRa.SCARD_IO_REQUEST pioSendPci, string adminPin, ref int retries);
+        HSWinSCard.SCardFunctionReturnCodes VerifyPin(IntPtr hndl, HSWinSCard.SCARD_IO_REQUEST pioSendPci, APDUPIN options, string pinNumber, ref int retries);
+        HSWinSCard.SCardFunctionReturnCodes VerifyUserPin(IntPtr hndl, HSWinSCard.SCARD_IO_REQUEST pioSendPci, string pinNumber, ref int retries);
+        HSWinSCard.SCardFunctionReturnCodes VerifyAdminPin(IntPtr hndl, HSWinSCard.SCARD_IO_REQUEST pioSendPci, string adminPin, ref int retries);
 
-        BravaRa.SCardFunctionReturnCodes ChangePin(IntPtr hndl, BravaRa.SCARD_IO_REQUEST pioSendPci, APDUPIN options, string currentPin, string newPin);
-        BravaRa.SCardFunctionReturnCodes ChangeUserPin(IntPtr hndl, BravaRa.SCARD_IO_REQUEST pioSendPci, string currentPin, string newPin);
-        BravaRa.SCardFunctionReturnCodes ChangeAdminPin(IntPtr hndl, BravaRa.SCARD_IO_REQUEST pioSendPci, string adminPin, string newAdminPin);
+        HSWinSCard.SCardFunctionReturnCodes ChangePin(IntPtr hndl, HSWinSCard.SCARD_IO_REQUEST pioSendPci, APDUPIN options, string currentPin, string newPin);
+        HSWinSCard.SCardFunctionReturnCodes ChangeUserPin(IntPtr hndl, HSWinSCard.SCARD_IO_REQUEST pioSendPci, string currentPin, string newPin);
+        HSWinSCard.SCardFunctionReturnCodes ChangeAdminPin(IntPtr hndl, HSWinSCard.SCARD_IO_REQUEST pioSendPci, string adminPin, string newAdminPin);
 
-        BravaRa.SCardFunctionReturnCodes UnblockUserPin(IntPtr hndl, BravaRa.SCARD_IO_REQUEST pioSendPci, string adminPin, string newUserPin);
+        HSWinSCard.SCardFunctionReturnCodes UnblockUserPin(IntPtr hndl, HSWinSCard.SCARD_IO_REQUEST pioSendPci, string adminPin, string newUserPin);
 
-        BravaRa.SCardFunctionReturnCodes GetSerialNumber(IntPtr hndl, BravaRa.SCARD_IO_REQUEST pioSendPci, out string outPinNumber);
+        HSWinSCard.SCardFunctionReturnCodes GetSerialNumber(IntPtr hndl, HSWinSCard.SCARD_IO_REQUEST pioSendPci, out string outPinNumber);
     }
 }

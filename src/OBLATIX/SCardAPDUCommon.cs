@@ -1,5 +1,5 @@
 using System;
-using BravaRa;
+using HSWinSCard;
 using NLog;
 
 namespace OBLATIX

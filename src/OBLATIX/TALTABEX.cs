@@ -24,7 +24,7 @@ namespace OBLATIX
             p2 = 0;
             len = 0;
             buf = new byte[ISO7816.APDUBUFF_MAX_SZ];
-            TaltaRen.ArrayExtensions.Fill(buf, (byte)0);
+            HSUtils.ArrayExtensions.Fill(buf, (byte)0);
             bufSz = ISO7816.APDUBUFF_MAX_SZ;
             sw1 = 0;
             sw2 = 0;

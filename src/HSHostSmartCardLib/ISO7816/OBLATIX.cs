@@ -77,6 +77,13 @@ namespace OBLATIX
     public static byte APDU_READBINMAX = 0xEE;
     //APDU VERIFY Command
     public static byte APDU_VERIFY = 0x20;
+    public static byte APDU_VERIFY_P2_USERPIN = 0x81;
+    public static byte APDU_VERIFY_P2_ADMINPIN = 0x82;
+    public static byte APDU_PINBLOCK_SZ = 8;
+    //APDU CHANGE REFERENCE DATA Command
+    public static byte APDU_CHANGEREFDATA = 0x24;
+    //APDU RESET RETRY COUNTER Command
+    public static byte APDU_RESETRETRYCOUNTER = 0x2C;
     //FCI Return type definitions
     public static byte FCI_FCP_TMPL = 0x62;
     public static byte FCI_FMD_TMPL = 0x64;
@@ -183,14 +190,14 @@ namespace OBLATIX
           {
             buffer[4] = (byte)(0);
             Array.Copy(BitConverter.IsLittleEndian ? BitConverter.GetBytes(expected).Reverse().ToArray() : BitConverter.GetBytes(expected), 0, buffer, 5, 2);
-            index = 8;
+            index = 7;
           }
         }
         //Case 3/4 (click) Add data to buffer width expected
         else if (data != null && len > 0)
         {
           UInt32 dataIndex = 0;
-          if (len <= 0xFF) { buffer[4] = (byte)(len); dataIndex = 5; }
+          if (len <= 0xFF && expected <= 0xFF) { buffer[4] = (byte)(len); dataIndex = 5; }
           else
           {
             buffer[4] = (byte)(0);
@@ -311,7 +318,7 @@ namespace OBLATIX
           {
             buffer[4] = (byte)(0);
             Array.Copy(BitConverter.IsLittleEndian ? BitConverter.GetBytes(expected).Reverse().ToArray() : BitConverter.GetBytes(expected), 0, buffer, 5, 2);
-            index = 8;
+            index = 7;
           }
         }
         else { index = 4; }
@@ -417,14 +424,14 @@ namespace OBLATIX
           {
             buffer[4] = (byte)(0);
             Array.Copy(BitConverter.IsLittleEndian ? BitConverter.GetBytes(expected).Reverse().ToArray() : BitConverter.GetBytes(expected), 0, buffer, 5, 2);
-            index = 8;
+            index = 7;
           }
         }
         //Case 3/4 (click) Add data to buffer width expected
         else if (data != null && len > 0)
         {
           UInt32 dataIndex = 0;
-          if (len <= 0xFF) { buffer[4] = (byte)(len); dataIndex = 5; }
+          if (len <= 0xFF && expected <= 0xFF) { buffer[4] = (byte)(len); dataIndex = 5; }
           else
           {
             buffer[4] = (byte)(0);
@@ -538,7 +545,7 @@ namespace OBLATIX
           {
             buffer[4] = (byte)(0);
             Array.Copy(BitConverter.IsLittleEndian ? BitConverter.GetBytes(expected).Reverse().ToArray() : BitConverter.GetBytes(expected), 0, buffer, 5, 2);
-            index = 8;
+            index = 7;
           }
         }
         else { index = 4; }
@@ -714,7 +721,7 @@ namespace OBLATIX
           {
             buffer[4] = (byte)(0);
             Array.Copy(BitConverter.IsLittleEndian ? BitConverter.GetBytes(expected).Reverse().ToArray() : BitConverter.GetBytes(expected), 0, buffer, 5, 2);
-            index = 8;
+            index = 7;
           }
         }
         else { index = 4; }
@@ -1145,7 +1152,7 @@ namespace OBLATIX
           {
             localBuf[4] = (byte)(0);
             Array.Copy(BitConverter.IsLittleEndian ? BitConverter.GetBytes(expected).Reverse().ToArray() : BitConverter.GetBytes(expected), 0, localBuf, 5, 2);
-            index = 8;
+            index = 7;
           }
         }
         //Case 3/4
@@ -1253,19 +1260,19 @@ namespace OBLATIX
           decodedResp += "Mask: Request\n";
         }
 
-        decodedResp += string.Format("Class:       0x{0}\n", (int)APDUCont.cls);
-        decodedResp += string.Format("Instruction: 0x{0}\n", (int)APDUCont.ins);
-        decodedResp += string.Format("P1: 0x{0}\n", (int)APDUCont.p1);
-        decodedResp += string.Format("P2: 0x{0}\n", (int)APDUCont.p2);
-        decodedResp += string.Format("LE: 0x{0}\n", (int)APDUCont.len);
+        decodedResp += string.Format("Class:       0x{0:X2}\n", (int)APDUCont.cls);
+        decodedResp += string.Format("Instruction: 0x{0:X2}\n", (int)APDUCont.ins);
+        decodedResp += string.Format("P1: 0x{0:X2}\n", (int)APDUCont.p1);
+        decodedResp += string.Format("P2: 0x{0:X2}\n", (int)APDUCont.p2);
+        decodedResp += string.Format("LE: 0x{0:X2}\n", (int)APDUCont.len);
         decodedResp += string.Format("Buffer Length: {0}\n", (int)APDUCont.bufSz);
         if (APDUCont.bufSz > 0)
         {
           decodedResp += string.Format("Buffer Contents: \n");
           decodedResp += Utilities.DumpHexWithAscii(APDUCont.buf, (int)APDUCont.bufSz);
         }
-        decodedResp += string.Format("SW1: 0x{0}", (int)APDUCont.sw1);
-        decodedResp += string.Format("SW2: 0x{0}", (int)APDUCont.sw2);
+        decodedResp += string.Format("SW1: 0x{0:X2}\n", (int)APDUCont.sw1);
+        decodedResp += string.Format("SW2: 0x{0:X2}\n", (int)APDUCont.sw2);
         retVal = SCardFunctionReturnCodes.Success;
       }
       catch (Exception e)
