@@ -38,7 +38,7 @@ namespace HSHostSmartCardExample
                 var sizeEntry = FCIType.TLVEntries.Find(e => (byte)e.tag == ISO7816.FCP_TAG_BNUMEX);
                 if (r != SCardFunctionReturnCodes.SCARD_S_SUCCESS || sizeEntry == null)
                 {
-                    return SCardFunctionReturnCodes.SCARD_W_UNSUPPORTED_CARD;
+                    return r != SCardFunctionReturnCodes.SCARD_S_SUCCESS ? r : SCardFunctionReturnCodes.SCARD_W_UNSUPPORTED_CARD;
                 }
                 UInt32 fileLength = (UInt32)((sizeEntry.value[0] << 8) | sizeEntry.value[1]);
                 Console.WriteLine("Selected EF 0101: {0} bytes", fileLength);

@@ -83,7 +83,8 @@ namespace HSHostSmartCardLib.Tests
         {
             StandInCard.Run((hCard, proto) =>
             {
-                Select(hCard, proto, ISO7816.APDU_GLBLPLTFM_EF, 0x00, 0xFF);
+                //An extended Le goes with an extended Lc.
+                Select(hCard, proto, ISO7816.APDU_GLBLPLTFM_EF, 0x00, 0x100);
                 Assert.Equal(0x9000u, statusWord);
                 Assert.Equal(EfFcp, Answer());
                 Select(hCard, proto, new byte[] { 0x02, 0x02 }, 0x00, 0xFF);
@@ -121,15 +122,16 @@ namespace HSHostSmartCardLib.Tests
         }
 
         [Fact]
-        public void SendReadBinaryAPDU_ReadsAtAnOffset()
+        public void SendReadBinaryAPDU_ReadsInOneCommandAndAtAnOffset()
         {
             StandInCard.Run((hCard, proto) =>
             {
                 Select(hCard, proto, ISO7816.APDU_GLBLPLTFM_EF, 0x0C, 0);
                 VerifyUserPin(hCard, proto);
-                Assert.Equal(Success, ISO7816.SendReadBinaryAPDU(hCard, proto, 0x00, 0x01, 0x00, 0x10, ref APDUResp, ref statusWord));
+                //The whole file in one command, with an extended Le.
+                Assert.Equal(Success, ISO7816.SendReadBinaryAPDU(hCard, proto, 0x00, 0x00, 0x00, 300, ref APDUResp, ref statusWord));
                 Assert.Equal(0x9000u, statusWord);
-                Assert.Equal(card.Data.Skip(0x100).Take(0x10), Answer());
+                Assert.Equal(card.Data, Answer());
                 //Past the end: what is left, with 62 82.
                 Assert.Equal(Success, ISO7816.SendReadBinaryAPDU(hCard, proto, 0x00, 0x01, 0x20, 0x40, ref APDUResp, ref statusWord));
                 Assert.Equal(0x6282u, statusWord);
