@@ -35,10 +35,14 @@ namespace HSHostSmartCardExample
                 var APDUResp = new TALTABEX();
                 var FCIType = new DECFCITYPE();
                 r = ISO7816.SendSelectFileAPDUEx(hCard, ref proto, 0x00, ISO7816.APDU_SELFILE_P1_MFDFEF, ISO7816.APDU_SELFILE_P2_RETFCI, 2, ISO7816.APDU_GLBLPLTFM_EF, ref APDUResp, FCIType);
-                var sizeEntry = FCIType.TLVEntries.Find(e => (byte)e.tag == ISO7816.FCP_TAG_BNUMEX);
-                if (r != SCardFunctionReturnCodes.SCARD_S_SUCCESS || sizeEntry == null)
+                if (r != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                 {
-                    return r != SCardFunctionReturnCodes.SCARD_S_SUCCESS ? r : SCardFunctionReturnCodes.SCARD_W_UNSUPPORTED_CARD;
+                    return r;
+                }
+                var sizeEntry = FCIType.TLVEntries.Find(e => (byte)e.tag == ISO7816.FCP_TAG_BNUMEX);
+                if (sizeEntry == null)
+                {
+                    return SCardFunctionReturnCodes.SCARD_W_UNSUPPORTED_CARD;
                 }
                 UInt32 fileLength = (UInt32)((sizeEntry.value[0] << 8) | sizeEntry.value[1]);
                 Console.WriteLine("Selected EF 0101: {0} bytes", fileLength);

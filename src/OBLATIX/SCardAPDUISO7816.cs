@@ -25,17 +25,20 @@ namespace OBLATIX
 
         public override SCardFunctionReturnCodes ChangeUserPin(IntPtr hndl, SCARD_IO_REQUEST pioSendPci, string currentPin, string newPin)
         {
-            return SendPinPairAPDU(hndl, pioSendPci, ISO7816.APDU_CHANGEREFDATA, ISO7816.APDU_VERIFY_P2_USERPIN, currentPin, newPin);
+            int retries = 0;
+            return SendPinAPDU(hndl, pioSendPci, ISO7816.APDU_CHANGEREFDATA, ISO7816.APDU_VERIFY_P2_USERPIN, ref retries, currentPin, newPin);
         }
 
         public override SCardFunctionReturnCodes ChangeAdminPin(IntPtr hndl, SCARD_IO_REQUEST pioSendPci, string adminPin, string newAdminPin)
         {
-            return SendPinPairAPDU(hndl, pioSendPci, ISO7816.APDU_CHANGEREFDATA, ISO7816.APDU_VERIFY_P2_ADMINPIN, adminPin, newAdminPin);
+            int retries = 0;
+            return SendPinAPDU(hndl, pioSendPci, ISO7816.APDU_CHANGEREFDATA, ISO7816.APDU_VERIFY_P2_ADMINPIN, ref retries, adminPin, newAdminPin);
         }
 
         public override SCardFunctionReturnCodes UnblockUserPin(IntPtr hndl, SCARD_IO_REQUEST pioSendPci, string adminPin, string newUserPin)
         {
-            return SendPinPairAPDU(hndl, pioSendPci, ISO7816.APDU_RESETRETRYCOUNTER, ISO7816.APDU_VERIFY_P2_USERPIN, adminPin, newUserPin);
+            int retries = 0;
+            return SendPinAPDU(hndl, pioSendPci, ISO7816.APDU_RESETRETRYCOUNTER, ISO7816.APDU_VERIFY_P2_USERPIN, ref retries, adminPin, newUserPin);
         }
 
         public override SCardFunctionReturnCodes GetSerialNumber(IntPtr hndl, SCARD_IO_REQUEST pioSendPci, out string outSerialNumber)
@@ -69,52 +72,34 @@ namespace OBLATIX
         //VERIFY of the PIN; with no PIN, the tries left.
         private SCardFunctionReturnCodes VerifyPinReference(IntPtr hndl, SCARD_IO_REQUEST pioSendPci, byte reference, string pinNumber, ref int retries)
         {
-            SCardFunctionReturnCodes ret = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
-            TALTABEX APDUResp = new TALTABEX();
-            UInt32 statusWord = 0;
-            try
-            {
-                bool retryCountOnly = string.IsNullOrEmpty(pinNumber);
-                ret = ISO7816.SendVerifyAPDU(hndl, pioSendPci, 0x00, 0x00, reference, retryCountOnly ? (byte)0 : ISO7816.APDU_PINBLOCK_SZ,
-                                             retryCountOnly ? null : PinBlock(pinNumber), 0, ref APDUResp, ref statusWord);
-                if (ret != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
-                {
-                    throw new SCardException("VERIFY failed", ret);
-                }
-                ret = PinStatus(statusWord, ref retries);
-                if (retryCountOnly && ret == SCardFunctionReturnCodes.SCARD_W_WRONG_CHV)
-                {
-                    ret = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
-                }
-                if (ret != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
-                {
-                    throw new SCardException(String.Format("VERIFY failed - SW = 0x{0:X4}", statusWord), ret);
-                }
-            }
-            catch (Exception ex)
-            {
-                ret = ReturnCodeOf(ex);
-            }
-
-            return ret;
+            return string.IsNullOrEmpty(pinNumber) ?
+                SendPinAPDU(hndl, pioSendPci, ISO7816.APDU_VERIFY, reference, ref retries) :
+                SendPinAPDU(hndl, pioSendPci, ISO7816.APDU_VERIFY, reference, ref retries, pinNumber);
         }
 
-        //CHANGE REFERENCE DATA or RESET RETRY COUNTER: the PIN that is checked, then the new PIN.
-        private SCardFunctionReturnCodes SendPinPairAPDU(IntPtr hndl, SCARD_IO_REQUEST pioSendPci, byte ins, byte reference, string checkedPin, string newPin)
+        //VERIFY, CHANGE REFERENCE DATA or RESET RETRY COUNTER with the PIN blocks of the given PINs (for VERIFY, none asks for the tries left).
+        private SCardFunctionReturnCodes SendPinAPDU(IntPtr hndl, SCARD_IO_REQUEST pioSendPci, byte ins, byte reference, ref int retries, params string[] pins)
         {
             SCardFunctionReturnCodes ret = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
             TALTABEX APDUResp = new TALTABEX();
             UInt32 statusWord = 0;
-            int retries = 0;
             try
             {
-                byte[] data = PinBlock(checkedPin).Concat(PinBlock(newPin)).ToArray();
-                ret = ISO7816.SendAPDU(hndl, pioSendPci, 0x00, ins, 0x00, reference, (UInt16)data.Length, data, 0, ref APDUResp, ref statusWord);
+                byte[] data = pins.Length == 0 ? null : pins.SelectMany(PinBlock).ToArray();
+                UInt16 len = (UInt16)(data?.Length ?? 0);
+                ret = ins == ISO7816.APDU_VERIFY ?
+                    ISO7816.SendVerifyAPDU(hndl, pioSendPci, 0x00, 0x00, reference, len, data, 0, ref APDUResp, ref statusWord) :
+                    ISO7816.SendAPDU(hndl, pioSendPci, 0x00, ins, 0x00, reference, len, data, 0, ref APDUResp, ref statusWord);
                 if (ret != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                 {
                     throw new SCardException(String.Format("APDU 0x{0:X2} failed", ins), ret);
                 }
                 ret = PinStatus(statusWord, ref retries);
+                //With no PIN, 63 Cx is the answer to the question, not a wrong PIN.
+                if (data == null && ret == SCardFunctionReturnCodes.SCARD_W_WRONG_CHV)
+                {
+                    ret = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
+                }
                 if (ret != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                 {
                     throw new SCardException(String.Format("APDU 0x{0:X2} failed - SW = 0x{1:X4}", ins, statusWord), ret);
