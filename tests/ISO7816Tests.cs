@@ -62,6 +62,12 @@ namespace HSHostSmartCardLib.Tests
                     Assert.Equal(0x9000u, statusWord);
                     Assert.Equal(card.Data.Take(expected), Answer());
                 }
+                //Data over 255 bytes: the Le, short or none, goes out extended with the Lc; the card parses it and finds no such file.
+                foreach (UInt16 expected in new UInt16[] { 0xFF, 0 })
+                {
+                    Assert.Equal(Success, ISO7816.SendAPDU(hCard, proto, 0x00, 0xA4, 0x00, 0x00, 300, card.Data, expected, ref APDUResp, ref statusWord));
+                    Assert.Equal(0x6A82u, statusWord);
+                }
             });
         }
 
@@ -89,6 +95,8 @@ namespace HSHostSmartCardLib.Tests
                 Assert.Equal(EfFcp, Answer());
                 Select(hCard, proto, new byte[] { 0x02, 0x02 }, 0x00, 0xFF);
                 Assert.Equal(0x6A82u, statusWord);
+                Assert.Equal(Success, ISO7816.SendSelectFileAPDU(hCard, proto, 0x00, 0x00, 0x00, 300, card.Data, 0xFF, ref APDUResp, ref statusWord));
+                Assert.Equal(0x6A82u, statusWord);
             });
         }
 
@@ -103,6 +111,8 @@ namespace HSHostSmartCardLib.Tests
                 Assert.Equal(ISO7816.FCI_FCP_TMPL, FCIType.type);
                 Assert.Equal(new byte[] { 0x82, 0x83, 0x80 }, FCIType.TLVEntries.Select(e => (byte)e.tag));
                 Assert.Equal(new byte[] { 0x01, 0x2C }, FCIType.TLVEntries[2].value);
+                //A file the card does not hold is no success.
+                Assert.Equal(SCardFunctionReturnCodes.UnknownError, ISO7816.SendSelectFileAPDUEx(hCard, ref proto, 0x00, 0x00, 0x00, 2, new byte[] { 0x02, 0x02 }, ref APDUResp, new DECFCITYPE()));
             });
         }
 

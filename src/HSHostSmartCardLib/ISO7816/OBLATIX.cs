@@ -209,7 +209,7 @@ namespace OBLATIX
           if (expected > 0)
           {
             dataIndex = index;
-            if (expected <= 0xFF)
+            if (len <= 0xFF && expected <= 0xFF)
             {
               buffer[dataIndex] = (byte)expected;
               index = dataIndex + 1;
@@ -231,7 +231,7 @@ namespace OBLATIX
           {
             dataIndex = index;
             buffer[dataIndex] = 0x00;
-            index++;
+            index += len <= 0xFF ? 1u : 2u; //Le 00, or 00 00 after an extended Lc.
           }
         }
         //Case 1
@@ -443,7 +443,7 @@ namespace OBLATIX
           if (expected > 0)
           {
             dataIndex = index;
-            if (expected <= 0xFF)
+            if (len <= 0xFF && expected <= 0xFF)
             {
               buffer[dataIndex] = (byte)expected;
               index = dataIndex + 1;
@@ -1086,6 +1086,11 @@ namespace OBLATIX
           if (retVal != SCardFunctionReturnCodes.Success) { throw new SCardException("Failed to execute GETRESPONSE APDU Request(2)", retVal); }
           retVmSuccess = true;
         }
+        //Any other status but 90 00 means the file was not selected.
+        else if (APDUResp.sw1 != 0x90 || APDUResp.sw2 != 0x00)
+        {
+          throw new SCardException(String.Format("SELECTFILE failed - SW1 = 0x{0:X2} SW2 = 0x{1:X2}", APDUResp.sw1, APDUResp.sw2), SCardFunctionReturnCodes.UnknownError);
+        }
         //Step V: If the call succeeds and the buffer is not null do the processing of the FCI and populate the FCI object.
         if (FCIType != null && retVmSuccess == true)
         {
@@ -1171,7 +1176,7 @@ namespace OBLATIX
           if (expected > 0)
           {
             dataIndex = index;
-            if (expected <= 0xFF)
+            if (len <= 0xFF && expected <= 0xFF)
             {
               localBuf[dataIndex] = (byte)expected;
               index = dataIndex + 1;
